@@ -100,13 +100,14 @@ namespace BepInEx.Configuration
                 else if (!line.StartsWith('#') && line.IndexOf('=') is int eq and > 0)
                 {
                     (string, string) key = (section, line[..eq].Trim());
+                    string value = line[(eq + 1)..].Trim();
                     if (entries.TryGetValue(key, out ConfigEntryBase entry))
                     {
-                        entry.SetSerializedValue(line[(eq + 1)..].Trim());
+                        entry.SetSerializedValue(value);
                     }
                     else
                     {
-                        orphans[key] = line[(eq + 1)..].Trim();
+                        orphans[key] = value;
                     }
                 }
             }
