@@ -5,6 +5,7 @@
  * data. A Harmony prefix on the inventory right click uses these checks to replace the normal
  * action with the choice while the bucket is equipped.
  */
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -17,10 +18,10 @@ internal static class Feed
 {
     private const string SelectedKey = "PetBucket_feed";
 
-    private static System.Collections.Generic.HashSet<string>? _foods;
+    private static HashSet<string>? _foods;
 
     /// <summary>ZNetScene prefab names of the animal foods (the .name of their ItemDrop), gathered once.</summary>
-    private static System.Collections.Generic.HashSet<string> Foods
+    private static HashSet<string> Foods
     {
         get
         {
@@ -29,7 +30,7 @@ internal static class Feed
                 return _foods;
             }
 
-            System.Collections.Generic.HashSet<string> foods = [];
+            HashSet<string> foods = [];
 
             // Before the scene exists, an empty set is returned without caching it, so a later
             // access gathers again.
@@ -38,7 +39,7 @@ internal static class Feed
                 return foods;
             }
 
-            System.Collections.Generic.List<string> log = [];
+            List<string> log = [];
 
             foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
             {
@@ -64,7 +65,7 @@ internal static class Feed
 
                 if (prefab.GetComponent<MonsterAI>() is { } monsterAI && monsterAI.m_consumeItems != null)
                 {
-                    System.Collections.Generic.List<string> animalFoods = [];
+                    List<string> animalFoods = [];
 
                     foreach (ItemDrop food in monsterAI.m_consumeItems)
                     {
