@@ -6,8 +6,6 @@
  * bucket's top and bottom. ApplyLayout and ApplyPose can run again when config values change, and
  * they do nothing until Create has succeeded.
  */
-using BepInEx.Configuration;
-using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;

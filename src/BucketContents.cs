@@ -6,7 +6,6 @@
  * Collect read once per food and cache in a static dictionary shared by all buckets.
  */
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 
 namespace PetBucket;
